@@ -48,8 +48,10 @@ class Setup : Form
 			faces.AddMemoryFont(h.AddrOfPinnedObject(), (int)m.Length);
 			string family = name == "Manrope-Bold" ? "Manrope"
 				: name == "IBMPlexMono-SemiBold" ? "IBM Plex Mono SemiBold" : "IBM Plex Mono";
-			return faces.Families.First(
-				f => f.GetName(1033) == family);
+			// libgdiplus names the SemiBold face by its typographic family only.
+			return faces.Families.FirstOrDefault(
+				f => f.GetName(1033) == family) ?? faces.Families.First(
+				f => f.GetName(1033) + " SemiBold" == family);
 		}
 	}
 

@@ -7,8 +7,8 @@ using System.Text;
 static class Programs
 {
     public static readonly string Root = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(typeof(Programs).Assembly.Location), "../../../.."));
-    public static readonly string Client = Path.Combine(Root, "001_part/bin/Release/net48/SkillClient.exe");
-    public static readonly string Setup = Path.Combine(Root, "002_part/bin/Release/net48/SkillManagerSetup.exe");
+    public static readonly string Client = Path.Combine(Root, "SkillClient/bin/Release/net48/SkillClient.exe");
+    public static readonly string Setup = Path.Combine(Root, "SkillManagerSetup/bin/Release/net48/SkillManagerSetup.exe");
 
     public static string NewFolder()
     {

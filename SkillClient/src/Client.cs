@@ -47,8 +47,8 @@ internal class Client
     static string Request(string[] a)
     {
         if (a.Length == 0) throw new Exception("status / activate / area / vent");
-        var installOnly = a.Length == 1 && a[0] == "activate";
-        var vent = a.Length >= 2 && (a[0]=="vent" || a[0]=="heat" || a[0]=="cold");
+        var activateOnly = a.Length == 1 && a[0] == "activate";
+        var skill = a.Length >= 2 && (a[0]=="vent" || a[0]=="heat" || a[0]=="cold");
         // This is the vent list; heat and cold replace it just below, and other commands never
         // consult it.
         var operations = new[] {"start","plan","dimensions","axon","equipment",
@@ -60,16 +60,16 @@ internal class Client
             "supports","schedule","check","pipe","total","balance","allocate","unchecked"};
         // An unknown operation is rejected, and more than 97 arguments are refused, which leaves
         // at most 95 numbers.
-        if (vent && (Array.IndexOf(operations,a[1]) < 0 || a.Length>98)) throw new Exception("Уточните операцию.");
+        if (skill && (Array.IndexOf(operations,a[1]) < 0 || a.Length>98)) throw new Exception("Уточните операцию.");
         var numbers = new List<double>();
-        if (vent) for (var i=2;i<a.Length;i++) { double n;
+        if (skill) for (var i=2;i<a.Length;i++) { double n;
             // A comma becomes a dot, so "1,5" parses as 1.5; no thousands separators or exponents
             // are allowed, and a magnitude above 10000000 is rejected.
             if (!double.TryParse(a[i].Replace(',', '.'), NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out n) || Math.Abs(n)>10000000 || double.IsNaN(n)) throw new Exception("Допустимы только числовые параметры.");
             numbers.Add(n); }
         var area = a.Length == 4 && a[0] == "area";
         // Every other shape lands here, including "area" with the wrong number of arguments.
-        if (!installOnly && !vent && !area && (a.Length != 1 || (a[0] != "status" && a[0] != "catalog"))) throw new Exception("status / area 500 300 10");
+        if (!activateOnly && !skill && !area && (a.Length != 1 || (a[0] != "status" && a[0] != "catalog"))) throw new Exception("status / area 500 300 10");
         var size = new double[3];
         // Sizes take no sign and must lie in (0, 1000000]. For example, "area 500 300 10" gives
         // width 500, height 300 and length 10; other commands send zeros.
@@ -87,9 +87,9 @@ internal class Client
             // payload distinct.
             var request = new {
                 operation = a[0],
-                name = installOnly ? Environment.MachineName : null,
-                code = installOnly ? Console.ReadLine() : null,
-                task = vent ? a[1] : null,
+                name = activateOnly ? Environment.MachineName : null,
+                code = activateOnly ? Console.ReadLine() : null,
+                task = skill ? a[1] : null,
                 values = numbers,
                 time = DateTimeOffset.UtcNow.ToUnixTimeSeconds(),
                 nonce = Guid.NewGuid().ToString("N"),

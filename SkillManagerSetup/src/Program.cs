@@ -216,11 +216,11 @@ internal static class Synchronizer
         string marker = Path.Combine(home, "managed-" + item.key + ".txt");
         CheckPath(skillDescription); CheckPath(executable); CheckPath(marker);
         byte[] adapter = Adapter(item.key);
-        string[] memory = File.Exists(marker) ? File.ReadAllLines(marker) : new string[0];
+        string[] lines = File.Exists(marker) ? File.ReadAllLines(marker) : new string[0];
         string original = File.Exists(skillDescription) ? Normalized(File.ReadAllBytes(skillDescription)) : "";
         string executableOriginal = File.Exists(executable) ? Updater.Hash(File.ReadAllBytes(executable)) : "";
-        bool unknownAdapter = original != "" && original != Normalized(adapter) && (memory.Length != 2 || memory[0] != original) && !(item.key == "vent" && (original == "c1df41b855107a56ecb765d0e03582db63aa417af663cdf906fbaf83f6339dda"));
-        bool unknownExecutable = executableOriginal != "" && executableOriginal != Updater.Hash(exe) && (memory.Length != 2 || memory[1] != executableOriginal) && !(item.key == "vent" && (executableOriginal == "4abbca75b2b22cffad8830b33c6a9e4cd4ddca14a7b6f1a68329fa5692dc304f" || executableOriginal == "c9573092b02420cc250d3aeecce7ed81120c07df61928e0762ed518c2ac21f9e"));
+        bool unknownAdapter = original != "" && original != Normalized(adapter) && (lines.Length != 2 || lines[0] != original) && !(item.key == "vent" && (original == "c1df41b855107a56ecb765d0e03582db63aa417af663cdf906fbaf83f6339dda"));
+        bool unknownExecutable = executableOriginal != "" && executableOriginal != Updater.Hash(exe) && (lines.Length != 2 || lines[1] != executableOriginal) && !(item.key == "vent" && (executableOriginal == "4abbca75b2b22cffad8830b33c6a9e4cd4ddca14a7b6f1a68329fa5692dc304f" || executableOriginal == "c9573092b02420cc250d3aeecce7ed81120c07df61928e0762ed518c2ac21f9e"));
         // Stops before writing anything, so the user's files stay untouched.
         if (unknownAdapter || unknownExecutable) throw new IOException("В папке " + item.id + " уже есть другая версия. Файлы сохранены.");
         Directory.CreateDirectory(directory);

@@ -343,15 +343,15 @@ class Setup : Form
 					catch { foot.Text = cmd.Text; }
 				};
 			}
-			Label seasons = new Label();
+			Label expiry = new Label();
 			// expires is read as Unix seconds and shown in local time. Zero or less leaves the
 			// label empty.
-			LabelAt(row, seasons, item.expires > 0
+			LabelAt(row, expiry, item.expires > 0
 				? "До " + DateTimeOffset.FromUnixTimeSeconds(item.expires)
 					.ToLocalTime().ToString("dd.MM.yyyy HH:mm") : "",
 				308, 40, 165, 25, 9f);
-			seasons.TextAlign = ContentAlignment.TopRight;
-			seasons.ForeColor = muted;
+			expiry.TextAlign = ContentAlignment.TopRight;
+			expiry.ForeColor = muted;
 			if (item.ready)
 			{
 				Button test = new Button { Text = "Проверить",
@@ -431,7 +431,7 @@ class Setup : Form
 			}
 			// Only the client refresh and the child-process calls run off the UI thread. Install
 			// runs on it.
-			bool bundled = await Task.Run(() =>
+			bool refreshed = await Task.Run(() =>
 				Updater.RefreshClient(exe, Updater.Hash(Embedded())));
 			string output = await Task.Run(() => Run("sync"));
 			Dictionary<string, object> result = json.
@@ -484,7 +484,7 @@ class Setup : Form
 			foot.Text = broken != null
 				? broken.problem
 				: (Array.Exists(catalog.skills, x => x.ready)
-					? (bundled ? "Клиент обновлён. " : "")
+					? (refreshed ? "Клиент обновлён. " : "")
 						+ "Нажмите на команду, чтобы скопировать её в новый чат Codex. " +
 						  "Если скилл не появился, перезапустите Codex."
 					: "После подключения скилла владельцем нажмите «Обновить».");

@@ -162,7 +162,7 @@ class Setup : Form
 		// with the same result.
 		try
 		{
-			light = Convert.ToInt32(Microsoft.Win32.Registry.GetValue(
+			light = Convert.ToInt32(Registry.GetValue(
 				@"HKEY_CURRENT_USER\Software\Microsoft\Windows\CurrentVersion\Themes\Personalize",
 				"AppsUseLightTheme", 0)) != 0;
 		}
@@ -621,21 +621,19 @@ class Setup : Form
 	[STAThread]
 	static int Main(string[] args)
 	{
-		int result;
 		// Only exactly one argument equal to "--install" takes the windowless path. It exits with
 		// 1 and writes the message to standard error if installing fails.
 		if (args.Length == 1 && args[0] == "--install")
 		{
-			try { Install(); result = 0; }
-			catch (Exception error) { Console.Error.WriteLine(error.Message); result = 1; }
+			try { Install(); return 0; }
+			catch (Exception error) { Console.Error.WriteLine(error.Message); return 1; }
 		}
 		else
 		{
 			Application.EnableVisualStyles();
 			Application.SetCompatibleTextRenderingDefault(false);
 			Application.Run(new Setup());
-			result = 0;
+			return 0;
 		}
-		return result;
 	}
 }
